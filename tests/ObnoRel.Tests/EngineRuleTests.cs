@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using EldaLio;
 using Xunit;
 
@@ -51,7 +52,7 @@ namespace ObnoRel.Tests
         private static ManifestFileEntry Entry(Scratch s, string target, string text)
         {
             string source = s.Write("src/" + target, text);
-            return new ManifestFileEntry { PackId = "core", TargetRelPath = target, Size = text.Length, Sha256 = Scratch.Sha(text), DownloadUrl = new Uri(source).AbsoluteUri };
+            return new ManifestFileEntry { PackId = "core", TargetRelPath = target, Size = text.Length, Sha256 = EngineCore.ComputeSha256Bytes(Encoding.UTF8.GetBytes(text)), DownloadUrl = new Uri(source).AbsoluteUri };
         }
 
         private static GameManifestData Manifest(params ManifestFileEntry[] files)
@@ -68,7 +69,7 @@ namespace ObnoRel.Tests
             {
                 string game = s.At("game");
                 var bad = Entry(s, "Mods/bad.pak", "BAD");
-                bad.Sha256 = Scratch.Sha("other");
+                bad.Sha256 = EngineCore.ComputeSha256Bytes(Encoding.UTF8.GetBytes("other"));
                 Assert.Throws<InvalidDataException>(() => EngineCore.SyncGameMods(game, Manifest(bad), null));
                 Assert.False(File.Exists(Path.Combine(game, ".eldalio-mods.json")));
                 Assert.False(File.Exists(Path.Combine(game, "Mods", "bad.pak")));

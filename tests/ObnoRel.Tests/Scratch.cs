@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using ModDispatch;
 using Xunit;
 
@@ -68,12 +66,6 @@ namespace ObnoRel.Tests
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "ObnoRel.sln"))) dir = Path.GetDirectoryName(dir);
             return Path.Combine(dir, rel);
-        }
-
-        public static string Sha(string text)
-        {
-            using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
         }
 
         /// <summary>Runs a program's Main and returns its exit code and what it printed.</summary>
