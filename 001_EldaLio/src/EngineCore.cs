@@ -465,8 +465,11 @@ namespace EldaLio
         {
             string ledgerFile = Path.Combine(gameInstallDir, ".eldalio-mods.json");
             var serializer = new JavaScriptSerializer();
-            // This overwrites the ledger in place each time.
-            File.WriteAllText(ledgerFile, serializer.Serialize(ledger), Encoding.UTF8);
+            // Written beside the ledger and then swapped in, so an interrupted write never leaves
+            // a half-written ledger that ReadLedger would replace with defaults.
+            File.WriteAllText(ledgerFile + ".tmp", serializer.Serialize(ledger), Encoding.UTF8);
+            if (File.Exists(ledgerFile)) File.Replace(ledgerFile + ".tmp", ledgerFile, null);
+            else File.Move(ledgerFile + ".tmp", ledgerFile);
         }
 
         public static string GetFileLocalState(string gameInstallDir, LocalLedger ledger, ManifestFileEntry f)

@@ -49,6 +49,8 @@ namespace EldaLio
         /// click target with it, and nothing else keeps them in step.
         /// </summary>
         private Rectangle btnBrowseRect, btnModeModdedRect, btnModeVanillaRect, btnSyncLaunchRect, btnVanillaLaunchRect, btnRefreshRect;
+        /// <summary>Set while RunSyncAndLaunch runs; clicks that arrive meanwhile are ignored.</summary>
+        private bool syncInProgress;
 
         public LauncherForm(string initialServerUrl, string initialGame)
         {
@@ -364,6 +366,7 @@ namespace EldaLio
                     gfx.DrawString("Switch to Vanilla & Launch", fSmall, bInk, btnVanillaLaunchRect, sfCenterBtn);
 
                     gfx.DrawString(statusMessage, fSmall, bMuted, margin + 504, bottomY + 14);
+                    sfCenterBtn.Dispose();
                 }
             }
         }
@@ -371,6 +374,7 @@ namespace EldaLio
         private void OnCanvasMouseDown(object sender, MouseEventArgs e)
         {
             Point pt = e.Location;
+            if (syncInProgress) return;
 
             // Tabs are tested before the other buttons and return straight away, so a tab wins
             // wherever its area overlaps another control.
@@ -441,6 +445,7 @@ namespace EldaLio
         {
             try
             {
+                syncInProgress = true;
                 string path = GetActiveInstallPath();
                 GameDef def = EngineCore.Games[activeGame];
 
@@ -458,8 +463,8 @@ namespace EldaLio
                     if (manifests.ContainsKey(activeGame))
                     {
                         // The progress callback pumps the message loop so status text repaints
-                        // during a long sync; this also lets clicks run again while the sync is
-                        // still in progress.
+                        // during a long sync; clicks that arrive meanwhile are ignored through
+                        // syncInProgress.
                         int updated = EngineCore.SyncGameMods(path, manifests[activeGame], delegate(string msg)
                         {
                             statusMessage = msg;
@@ -487,6 +492,7 @@ namespace EldaLio
                 statusMessage = "Sync error: " + ex.Message;
                 this.Invalidate();
             }
+            finally { syncInProgress = false; }
         }
 
         /// <summary>

@@ -100,6 +100,7 @@ namespace IxveRa
                 btnCancelRect = new Rectangle(margin + 254, 294, 110, 44);
                 g.DrawRectangle(penInk, btnCancelRect);
                 g.DrawString("Cancel", fontBody, briInk, btnCancelRect, centerFmt);
+                centerFmt.Dispose();
 
                 g.DrawString(status, fontBody, briMuted, margin, 348);
             }

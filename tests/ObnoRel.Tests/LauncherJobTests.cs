@@ -122,6 +122,16 @@ namespace ObnoRel.Tests
                         form.ClickAt(s, 780, 158); // Modded Server
                         Assert.Equal("modded", EngineCore.ReadLedger(game).mode);
                         Assert.True(File.Exists(Path.Combine(game, Pak)));
+
+                        // A Vanilla Clean click that arrives while a sync downloads is ignored.
+                        s.Write("mods/dragonwilds/core/" + Pak, "core v2");
+                        form.ClickAt(s, 990, 250); // Refresh Manifest
+                        Assert.NotEqual(System.IntPtr.Zero, form.Handle); // BeginInvoke needs the handle
+                        form.BeginInvoke(new MethodInvoker(() => form.ClickAt(s, 920, 158)));
+                        form.ClickAt(s, 100, 625); // Sync & Launch Modded; its progress runs the click
+                        Assert.Equal("core v2", File.ReadAllText(Path.Combine(game, Pak)));
+                        Assert.False(File.Exists(Path.Combine(game, ".eldalio-disabled", Pak)));
+                        Assert.Equal("modded", EngineCore.ReadLedger(game).mode);
                     }
                 }
                 finally { System.Environment.SetEnvironmentVariable("PATH", oldPath); }
