@@ -189,8 +189,8 @@ namespace EldaLio
                 using (Pen pRuleRose = new Pen(ColRose, 3f))
                 {
                     gfx.DrawString("BelbeMex", fBrand, bInk, margin, 16);
-                    float w1 = gfx.MeasureString("BelbeMex", fBrand).Width;
-                    float startX = margin + w1 + 6;
+                    float brandWidth = gfx.MeasureString("BelbeMex", fBrand).Width;
+                    float startX = margin + brandWidth + 6;
                     float startY = 24;
                     gfx.FillEllipse(bRose, startX, startY, 6, 6);
                     gfx.FillEllipse(bViolet, startX + 10, startY - 3, 5, 5);
@@ -337,16 +337,16 @@ namespace EldaLio
                             // Hashes are cut to the first ten characters for display; shorter or
                             // null values are shown as they are.
                             string shortHash = item.Sha256 != null && item.Sha256.Length >= 10 ? item.Sha256.Substring(0, 10) : item.Sha256;
-                            string fState = EngineCore.GetFileLocalState(activePath, ledger, item);
+                            string fileState = EngineCore.GetFileLocalState(activePath, ledger, item);
                             // Colour follows the prefix of the state text: "Synced" is teal,
                             // "Stashed" amber, anything else rose.
-                            Brush statusBrush = fState.StartsWith("Synced") ? bTeal : (fState.StartsWith("Stashed") ? bAmber : bRose);
+                            Brush statusBrush = fileState.StartsWith("Synced") ? bTeal : (fileState.StartsWith("Stashed") ? bAmber : bRose);
 
                             gfx.DrawString(item.PackId, fValue, bInk, cPack, rowY);
                             gfx.DrawString(item.TargetRelPath, fMono, bInk, cPath, rowY + 1);
                             gfx.DrawString(shortHash, fMono, bMuted, cHash, rowY + 1);
                             gfx.DrawString(FormatBytes(item.Size), fMono, bMuted, cSize, rowY + 1);
-                            gfx.DrawString(fState, fSmall, statusBrush, cStatus, rowY);
+                            gfx.DrawString(fileState, fSmall, statusBrush, cStatus, rowY);
                             rowY += 32; gfx.DrawLine(pLine, margin, rowY - 4, width - margin, rowY - 4);
                         }
                     }

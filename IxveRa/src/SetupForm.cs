@@ -58,51 +58,51 @@ namespace IxveRa
             using (Font fontBody = new Font("Segoe UI", 10, FontStyle.Regular))
             using (Font fontMono = new Font("Consolas", 9.5f, FontStyle.Regular))
             using (Font fontBtn = new Font("Segoe UI", 10.5f, FontStyle.Bold))
-            using (Brush briInk = new SolidBrush(ColInk))
-            using (Brush briMuted = new SolidBrush(ColMuted))
-            using (Brush briPage = new SolidBrush(ColPage))
-            using (Brush briTeal = new SolidBrush(ColTeal))
-            using (Brush briRose = new SolidBrush(ColRose))
+            using (Brush brushInk = new SolidBrush(ColInk))
+            using (Brush brushMuted = new SolidBrush(ColMuted))
+            using (Brush brushPage = new SolidBrush(ColPage))
+            using (Brush brushTeal = new SolidBrush(ColTeal))
+            using (Brush brushRose = new SolidBrush(ColRose))
             using (Pen penLine = new Pen(ColLine, 1f))
             using (Pen penInk = new Pen(ColInk, 1.5f))
             using (Pen penTeal = new Pen(ColTeal, 2f))
             {
-                g.DrawString("BelbeMex · EldaLio Setup", fontBrand, briInk, margin, 18);
+                g.DrawString("BelbeMex · EldaLio Setup", fontBrand, brushInk, margin, 18);
                 g.DrawLine(penTeal, 0, 52, w, 52);
 
-                g.DrawString("Install EldaLio Mod Launcher.", fontTitle, briInk, margin - 2, 70);
-                g.DrawString("Installs the desktop launcher, Desktop shortcut, and eldalio:// browser protocol.", fontBody, briMuted, margin, 114);
+                g.DrawString("Install EldaLio Mod Launcher.", fontTitle, brushInk, margin - 2, 70);
+                g.DrawString("Installs the desktop launcher, Desktop shortcut, and eldalio:// browser protocol.", fontBody, brushMuted, margin, 114);
 
                 g.DrawLine(penInk, margin, 148, w - margin, 148);
                 // Shows the default folder, which is the one the Install button uses because it
                 // passes null.
-                g.DrawString("Install path:  " + InstallerEngine.DefaultInstallDir(), fontMono, briInk, margin, 162);
+                g.DrawString("Install path:  " + InstallerEngine.DefaultInstallDir(), fontMono, brushInk, margin, 162);
                 g.DrawLine(penLine, margin, 190, w - margin, 190);
                 // Must match the default subkey in InstallerEngine.Install for the text to stay
                 // accurate.
-                g.DrawString("URI protocol:  HKCU\\Software\\Classes\\eldalio", fontMono, briInk, margin, 202);
+                g.DrawString("URI protocol:  HKCU\\Software\\Classes\\eldalio", fontMono, brushInk, margin, 202);
                 g.DrawLine(penLine, margin, 230, w - margin, 230);
-                g.DrawString("Games synced:  RuneScape: Dragonwilds, 7 Days to Die, Enshrouded", fontBody, briInk, margin, 242);
+                g.DrawString("Games synced:  RuneScape: Dragonwilds, 7 Days to Die, Enshrouded", fontBody, brushInk, margin, 242);
                 g.DrawLine(penInk, margin, 272, w - margin, 272);
 
                 StringFormat centerFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
 
                 // Draw filled Install button
                 btnInstallRect = new Rectangle(margin, 294, 240, 44);
-                g.FillRectangle(briInk, btnInstallRect);
+                g.FillRectangle(brushInk, btnInstallRect);
                 // small round marker accent
-                g.FillEllipse(briTeal, btnInstallRect.X + 16, btnInstallRect.Y + 18, 8, 8);
+                g.FillEllipse(brushTeal, btnInstallRect.X + 16, btnInstallRect.Y + 18, 8, 8);
                 // The text rectangle starts 18 pixels in so the centered label clears the accent
                 // dot drawn at X + 16.
-                g.DrawString("Install & Open Launcher", fontBtn, briPage, new Rectangle(btnInstallRect.X + 18, btnInstallRect.Y, btnInstallRect.Width - 18, btnInstallRect.Height), centerFmt);
+                g.DrawString("Install & Open Launcher", fontBtn, brushPage, new Rectangle(btnInstallRect.X + 18, btnInstallRect.Y, btnInstallRect.Width - 18, btnInstallRect.Height), centerFmt);
 
                 // Draw outlined Cancel button
                 btnCancelRect = new Rectangle(margin + 254, 294, 110, 44);
                 g.DrawRectangle(penInk, btnCancelRect);
-                g.DrawString("Cancel", fontBody, briInk, btnCancelRect, centerFmt);
+                g.DrawString("Cancel", fontBody, brushInk, btnCancelRect, centerFmt);
                 centerFmt.Dispose();
 
-                g.DrawString(status, fontBody, briMuted, margin, 348);
+                g.DrawString(status, fontBody, brushMuted, margin, 348);
             }
         }
 
