@@ -542,8 +542,7 @@ namespace EldaLio
                     // The whole payload is hashed in memory before anything touches disk. A
                     // mismatch throws and aborts the sync, leaving earlier files in place and the
                     // ledger unwritten.
-                    string computedSha = ComputeSha256Bytes(bytes);
-                    if (!string.Equals(computedSha, f.Sha256, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(ComputeSha256Bytes(bytes), f.Sha256, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InvalidDataException("SHA-256 verification failed for " + NormalizeSafeRelPath(f.TargetRelPath));
                     }

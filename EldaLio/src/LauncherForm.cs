@@ -147,8 +147,7 @@ namespace EldaLio
         {
             if (discoveredPaths.ContainsKey(activeGame) && !string.IsNullOrEmpty(discoveredPaths[activeGame]))
                 return discoveredPaths[activeGame];
-            var def = EngineCore.Games[activeGame];
-            return "C:\\Program Files (x86)\\Steam\\steamapps\\common\\" + def.InstallDirName;
+            return "C:\\Program Files (x86)\\Steam\\steamapps\\common\\" + EngineCore.Games[activeGame].InstallDirName;
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -197,7 +196,7 @@ namespace EldaLio
                     gfx.FillEllipse(bAmber, startX + 15, startY + 4, 7, 7);
                     gfx.FillEllipse(bCoral, startX + 7, startY + 9, 5, 5);
                     gfx.FillEllipse(bTeal, startX + 24, startY + 6, 6, 6);
-                    string header = "EldaLio Desktop Dispatch · v1.0.0";
+                    string header = "EldaLio Desktop Dispatch · v" + EngineCore.Version;
                     SizeF hSize = gfx.MeasureString(header, fSmall);
                     gfx.DrawString(header, fSmall, bMuted, width - margin - hSize.Width, 22);
 

@@ -23,7 +23,7 @@ namespace EldaLio
             {
                 if (args[0] == "--version")
                 {
-                    Console.WriteLine("ObnoRel 1.0.0");
+                    Console.WriteLine("ObnoRel " + EngineCore.Version);
                     return 0;
                 }
                 
@@ -45,9 +45,7 @@ namespace EldaLio
                 // a local test server. The exit code tells which step failed.
                 if (args[0] == "--self-test" && args.Length >= 3)
                 {
-                    string testWorkDir = args[1];
-                    string serverUrl = args[2];
-                    return RunSelfTest(testWorkDir, serverUrl);
+                    return RunSelfTest(args[1], args[2]);
                 }
 
                 // Both URI schemes are accepted. If ParseEldaLioUri returns null, control falls

@@ -54,10 +54,9 @@ namespace IxveRa
             Directory.CreateDirectory(targetDir);
             string exePath = Path.Combine(targetDir, "ObnoRel.exe");
 
-            byte[] data = ReadEmbeddedClientExe();
             // Overwrites any existing launcher; throws if the file is locked by a running copy,
             // and that error reaches the caller before any registry change.
-            File.WriteAllBytes(exePath, data);
+            File.WriteAllBytes(exePath, ReadEmbeddedClientExe());
 
             // Opening the key with CreateSubKey also reuses an existing key, so a reinstall
             // overwrites the protocol values instead of failing.
